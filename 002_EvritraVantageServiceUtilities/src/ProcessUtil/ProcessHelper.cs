@@ -30,7 +30,7 @@ namespace Evritra.VantageService.Utilities.ProcessUtil
             // block.
             var sysProcessIdInfo = new NativeMethods.SystemProcessIdInformation
                                    {
-                                       ProcessId = id,
+                                       ProcessId = (IntPtr)id,
                                        ImageName =
                                        {
                                            // Prepare UNICODE_STRING output buffer

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Management;
 using Evritra.VantageService.Utilities.Impersonate;
 using Evritra.VantageService.Utilities.RegistryUtil;
+using Evritra.VantageService.Utilities.StringUtil;
 
 namespace Evritra.VantageService.Utilities.DeviceInformation.OS
 {
