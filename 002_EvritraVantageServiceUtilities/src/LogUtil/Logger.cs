@@ -59,6 +59,13 @@ namespace Evritra.VantageService.Utilities.LogUtil
             }
 
             public Level Level => Enum.TryParse(Value, true, out Level level) ? level : Level.Info;
+
+            /// <summary>
+            /// The value is a level name, not the number the base class would parse.
+            /// </summary>
+            protected override void OnValueChanged()
+            {
+            }
         }
     }
 }
