@@ -52,6 +52,7 @@ namespace Evritra.VantageService.Utilities.Contract
         /// Stays null until SetPerformanceData first creates it.
         /// </summary>
         [DefaultValue(null)]
+        [XmlIgnore]
         [JsonProperty("performance")]
         public Dictionary<string, string> Performance { get; set; }
 

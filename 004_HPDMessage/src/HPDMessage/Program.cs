@@ -1,5 +1,4 @@
 using System;
-using Windows.ApplicationModel.AppService;
 using Windows.Management.Deployment;
 using System.Threading;
 using Windows.UI.Notifications;
@@ -180,7 +179,7 @@ namespace HPDMessage
 
             public static string GetLogoFilePath()
             {
-                string appPath = Environment.ProcessPath;
+                string appPath = System.Reflection.Assembly.GetEntryAssembly().Location;
                 string appDirectory = null;
                 if (appPath != null)
                 {

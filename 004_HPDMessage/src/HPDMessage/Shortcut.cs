@@ -39,7 +39,7 @@ namespace HPDMessage
         public static void CheckInstallShortcut(string ShortcutFileName, string ShortcutAppID)
         {
             string ShortcutPath = Path.Combine("C:\\Users\\" + System.Environment.UserName.ToString() + @"\AppData\Roaming\Microsoft\Windows\Start Menu\Programs\", ShortcutFileName);
-            string DestPath = Environment.ProcessPath;
+            string DestPath = System.Reflection.Assembly.GetEntryAssembly().Location;
             // An existing shortcut is kept even if its app ID differs.
             if (File.Exists(ShortcutPath) == false)
             {
