@@ -114,9 +114,8 @@ public class TelemetryLogger
     {
         if (string.IsNullOrEmpty(_appName) || string.IsNullOrEmpty(_appKey) || string.IsNullOrEmpty(_appVersion))
         {
-            // The message shows the version under the appKey label and never prints the key
-            // itself, only whether it is empty.
-            throw new Exception($"Invalid configuration: appName: {_appName}, appKey: {_appVersion}, appKey empty?: {string.IsNullOrEmpty(_appKey)}");
+            // The message never prints the key itself, only whether it is empty.
+            throw new Exception($"Invalid configuration: appName: {_appName}, appVersion: {_appVersion}, appKey empty?: {string.IsNullOrEmpty(_appKey)}");
         }
     }
 
