@@ -15,7 +15,8 @@ namespace Tests
     {
         /// <summary>
         /// Each contract read back from its JSON, and from its XML where the type has an XML form, gives the same JSON.
-        /// Response and LocalSettings hold a Dictionary, which XmlSerializer cannot take: JSON only.
+        /// LocalSettings holds a Dictionary, which XmlSerializer cannot take: JSON only. Response's XML leaves out its
+        /// performance data.
         /// </summary>
         [Fact]
         public void ContractsRoundTripThroughJsonAndXml()
@@ -44,6 +45,9 @@ namespace Tests
                     Assert.Equal(json, SerializationReflect.ToJson(SerializationReflect.FromXml(SerializationReflect.ToXml(value, type), type), type));
                 }
             }
+
+            var response = Response.FromXml(((Response)contracts[1].Value).ToXml());
+            Assert.Equal((ResponseType.Progress, 2, "busy", "{}"), (response.Type, response.ErrorCode, response.ErrorDesc, response.Payload));
         }
 
         [Fact]
