@@ -33,9 +33,7 @@ namespace System.Management
                 throw new ManagementException($"Invalid object path '{path.Path}'");
             }
 
-            var keys = match.Groups["key"].Captures.Cast<Capture>()
-                .Zip(match.Groups["value"].Captures.Cast<Capture>(), (key, value) => (key.Value, WmiRepository.Unescape(value.Value)))
-                .ToList();
+            var keys = WmiRepository.Conditions(match, "key");
             string scope = match.Groups["ns"].Success ? match.Groups["ns"].Value : null;
             this.Instance = WmiRepository.Instances(scope, match.Groups["class"].Value)
                 .FirstOrDefault(instance => WmiRepository.Matches(instance, keys))?.Instance

@@ -47,9 +47,7 @@ namespace System.Management
                 throw new ManagementException("Invalid query");
             }
 
-            var conditions = match.Groups["prop"].Captures.Cast<Capture>()
-                .Zip(match.Groups["value"].Captures.Cast<Capture>(), (prop, value) => (prop.Value, WmiRepository.Unescape(value.Value)))
-                .ToList();
+            var conditions = WmiRepository.Conditions(match, "prop");
             return new ManagementObjectCollection(WmiRepository.Instances(this._scope, match.Groups["class"].Value)
                 .Where(instance => WmiRepository.Matches(instance, conditions))
                 .Cast<ManagementBaseObject>()

@@ -46,9 +46,13 @@ namespace System.Management
                 && string.Equals(Convert.ToString(value, CultureInfo.InvariantCulture), condition.Value, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>
-        /// Undoes the backslash escapes of WQL literals and object path values.
+        /// The Name = 'value' pairs that a WQL WHERE or an object path matched, in the match's name group and
+        /// its "value" group, with the backslash escapes of the values undone.
         /// </summary>
-        internal static string Unescape(string text) => Regex.Replace(text, @"\\(.)", "$1");
+        internal static List<(string Name, string Value)> Conditions(Match match, string nameGroup) =>
+            match.Groups[nameGroup].Captures.Cast<Capture>()
+                .Zip(match.Groups["value"].Captures.Cast<Capture>(), (name, value) => (name.Value, Regex.Replace(value.Value, @"\\(.)", "$1")))
+                .ToList();
 
         /// <summary>
         /// "\\server\root/cimv2", "\root\cimv2" and "root\cimv2" all name root\cimv2; null is root\cimv2.
