@@ -20,11 +20,7 @@ namespace Tests
         protected const string ConsumerPackage = "E046963F.EvritraCompanion_1.2.3.0_x64__k1h2ywk1493x8";
         protected const string EnterprisePackage = "E046963F.EvritraSettingsforEnterprise_1.0.0.0_x64__k1h2ywk1493x8";
 
-        // tests/bin/<configuration>/net48 -> 004_HPDMessage/src/HPDToast/bin/<configuration>/net48
-        // CodeBase: xunit runs a shadow copy of the test assembly.
-        private static readonly string TestDir = Path.GetDirectoryName(new Uri(typeof(HPDToastProcess).Assembly.CodeBase).LocalPath);
-        protected static readonly string ExeDir = Path.GetFullPath(Path.Combine(TestDir, "..", "..", "..", "..",
-            "004_HPDMessage", "src", "HPDToast", "bin", Path.GetFileName(Path.GetDirectoryName(TestDir)), "net48"));
+        protected static readonly string ExeDir = VantageServiceHost.BuiltOutput("004_HPDMessage", "src", "HPDToast");
 
         protected readonly string WorkDir = Path.Combine(Path.GetTempPath(), $"hpdtoast-{Guid.NewGuid():N}");
 

@@ -22,14 +22,22 @@ namespace Tests
     {
         private readonly Process _process;
 
-        public VantageServiceHost()
+        /// <summary>
+        /// The output folder of a project built beside the tests: tests/bin/&lt;configuration&gt;/net48 gives
+        /// &lt;project folder&gt;/bin/&lt;configuration&gt;/net48. CodeBase is the built assembly's place; Location
+        /// may be a shadow copy.
+        /// </summary>
+        internal static string BuiltOutput(params string[] projectFolder)
         {
-            // tests/bin/<configuration>/net48 -> stubs/VantageService/bin/<configuration>/net48 (CodeBase is
-            // the built assembly's place, Location may be a shadow copy).
             var testDir = Path.GetDirectoryName(new Uri(typeof(VantageServiceHost).Assembly.CodeBase).LocalPath);
             var configuration = Path.GetFileName(Path.GetDirectoryName(testDir));
-            var exe = Path.GetFullPath(Path.Combine(testDir, "..", "..", "..", "..",
-                "stubs", "VantageService", "bin", configuration, "net48", "VantageService.exe"));
+            var repoRoot = Path.Combine(testDir, "..", "..", "..", "..");
+            return Path.GetFullPath(Path.Combine(repoRoot, Path.Combine(projectFolder), "bin", configuration, "net48"));
+        }
+
+        public VantageServiceHost()
+        {
+            var exe = Path.Combine(BuiltOutput("stubs", "VantageService"), "VantageService.exe");
             JournalPath = Path.Combine(Path.GetTempPath(), $"vantage-journal-{Guid.NewGuid():N}.jsonl");
 
             _process = new Process
