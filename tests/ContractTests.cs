@@ -48,6 +48,8 @@ namespace Tests
 
             var response = Response.FromXml(((Response)contracts[1].Value).ToXml());
             Assert.Equal((ResponseType.Progress, 2, "busy", "{}"), (response.Type, response.ErrorCode, response.ErrorDesc, response.Payload));
+            response = Response.FromXml(new Response { ErrorCode = 0, ErrorDesc = "Succeed", Payload = "done" }.ToXml());
+            Assert.Equal((0, "Succeed", "done"), (response.ErrorCode, response.ErrorDesc, response.Payload));
         }
 
         [Fact]

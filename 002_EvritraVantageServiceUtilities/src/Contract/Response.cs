@@ -39,7 +39,7 @@ namespace Evritra.VantageService.Utilities.Contract
         /// </summary>
         [DefaultValue("Succeed")]
         [JsonProperty("errordesc")]
-        public string ErrorDesc { get; set; }
+        public string ErrorDesc { get; set; } = "Succeed";
 
         /// <summary>
         /// Gets or sets payload data, default value is Null.
