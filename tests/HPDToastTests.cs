@@ -57,9 +57,7 @@ namespace Tests
 
         public void Dispose()
         {
-            // The shortcut's folder has backslashes in its name, which MONO_IOMAP=all keeps this
-            // process from deleting.
-            Process.Start("rm", $"-rf \"{WorkDir}\"").WaitForExit();
+            Directory.Delete(WorkDir, true);
         }
     }
 
@@ -70,8 +68,8 @@ namespace Tests
         [InlineData("HPD_AIRPLANEMODE")]
         public void AirplaneModeNoticeIsShownUnderATemporaryDummyShortcut(string arg)
         {
-            // HPDToast's Start menu path; without MONO_IOMAP its backslashes belong to one folder name.
-            var shortcut = $"{WorkDir}/C:\\Users\\{Environment.UserName}\\AppData\\Roaming\\Microsoft\\Windows\\Start Menu\\Programs\\/Evritra Vantage.lnk";
+            // The user's Start menu Programs folder, which Mono leaves empty, so the shortcut lies in the working directory.
+            var shortcut = Path.Combine(WorkDir, "Evritra Vantage.lnk");
             var seen = new List<string>();
 
             using var process = Start(arg);
@@ -94,7 +92,7 @@ namespace Tests
             using var process = Start("HPD_CAMERA_SHUTTER_CLOSED", ConsumerPackage);
 
             AssertToast(Output(process, TimeSpan.FromSeconds(60)), "E046963F.EvritraCompanion_k1h2ywk1493x8!App", "CameraShutterClosedMessage");
-            // The helper would have left the shortcut's folder behind.
+            // No shortcut was made.
             Assert.Equal(new[] { "packages.txt" }, Directory.GetFileSystemEntries(WorkDir).Select(Path.GetFileName));
         }
 

@@ -25,9 +25,8 @@ namespace HPDMessage
         
         public static void DeleteShortcut(string ShortcutFileName, string ShortcutAppID)
         {
-            // This is the current user's Start menu Programs folder, built from the user name
-            // under C:\Users.
-            string ShortcutPath = Path.Combine("C:\\Users\\" + System.Environment.UserName.ToString() + @"\AppData\Roaming\Microsoft\Windows\Start Menu\Programs\", ShortcutFileName);
+            // This is the current user's Start menu Programs folder, wherever the profile lies.
+            string ShortcutPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), ShortcutFileName);
             if (File.Exists(ShortcutPath))
             {
                 // A same-named shortcut without this app ID is left in place.
@@ -38,7 +37,7 @@ namespace HPDMessage
 
         public static void CheckInstallShortcut(string ShortcutFileName, string ShortcutAppID)
         {
-            string ShortcutPath = Path.Combine("C:\\Users\\" + System.Environment.UserName.ToString() + @"\AppData\Roaming\Microsoft\Windows\Start Menu\Programs\", ShortcutFileName);
+            string ShortcutPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), ShortcutFileName);
             string DestPath = System.Reflection.Assembly.GetEntryAssembly().Location;
             // An existing shortcut is kept even if its app ID differs.
             if (File.Exists(ShortcutPath) == false)
