@@ -35,6 +35,25 @@ namespace Tests
             Assert.Equal(($"10.0.{build}.3447", sku, name, bitness, enterprise), (info.OsFullVersion, info.OsSku, info.OsName, info.OsBitness, info.IsEnterpriseDomain));
         }
 
+        [Fact]
+        public void WindowsInfoOfAKeyWithoutVersionNumbersUnderACommaCulture()
+        {
+            DeviceFixture.Write(DeviceFixture.NtKey, "CurrentBuildNumber", "9600");
+            DeviceFixture.Write(DeviceFixture.NtKey, "ProductName", "Windows 8.1 Pro");
+            DeviceFixture.Write(DeviceFixture.EnvironmentKey, "PROCESSOR_ARCHITECTURE", "AMD64");
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var info = new WindowsInfo(DeviceFixture.Registry);
+                Assert.Equal(("..9600.", "WIN8.1", "Windows 8.1 Pro", "64"), (info.OsFullVersion, info.OsSku, info.OsName, info.OsBitness));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
         [Theory]
         [InlineData(true, 0)]
         [InlineData(false, 1)]

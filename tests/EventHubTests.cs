@@ -45,7 +45,7 @@ namespace Tests
         /// <summary>
         /// Each subscription kind with several entries: the event is handled only once the added entry is merged in,
         /// and no longer once it is removed. Hash lists are space-separated, in the order the code gives them.
-        /// Trigger kinds report the requested triggers as removed; entry kinds (keyed by name) report what they removed.
+        /// Trigger kinds report the requested triggers as removed; entry kinds (keyed by name) report the hashes that only the removed entries produced.
         /// </summary>
         [Theory]
         [InlineData(typeof(PowerEventSubArgs), "{Triggers:['Suspend','ResumeSuspend']}", "{Triggers:['ResumeSuspend','BatteryLow']}",
@@ -104,6 +104,36 @@ namespace Tests
             Assert.False(subscription.TryRemove(Parse(type, removed), out _));
             Assert.False(subscription.TryRemove(otherKind, out var none));
             Assert.Empty(none);
+        }
+
+        /// <summary>
+        /// Entries that share a hash: removing one reports only the hashes no remaining entry produces, and the
+        /// remaining entry still handles its event.
+        /// </summary>
+        [Theory]
+        [InlineData(typeof(ProcessMonitorSubArgs),
+            @"{Apps:[{FriendlyName:'a',PathPattern:'a\\.exe$',Triggers:['Start']},{FriendlyName:'b',PathPattern:'b\\.exe$',Triggers:['Start','Stop']}]}",
+            "{Apps:[{FriendlyName:'b'}]}", "ProcessMonitorEvent_Regex_Stop", "ProcessMonitorEvent", @"{ProcessFullPath:'C:\\a.exe',Trigger:'Start'}")]
+        [InlineData(typeof(RegistryChangeEventSubArgs),
+            @"{Keys:[{FriendlyName:'a',KeyPath:'HKLM\\Software\\X',ValueName:'Mode'},{FriendlyName:'b',KeyPath:'HKLM\\Software\\X',ValueName:'Mode'}]}",
+            "{Keys:[{FriendlyName:'b'}]}", "", "RegistryChangeEvent", @"{KeyPath:'HKLM\\Software\\X',ValueName:'Mode'}")]
+        public void RemovingAnEntryKeepsTheHashesOthersStillProduce(Type type, string initial, string removed, string removedHashes, string eventName, string eventArgs)
+        {
+            var subscription = Parse(type, initial);
+
+            Assert.True(subscription.TryRemove(Parse(type, removed), out var removedNow));
+            Assert.Equal(removedHashes.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries), removedNow);
+            Assert.True(subscription.ShouldHandleEvent(new Event { Name = eventName, EventArgs = eventArgs }));
+        }
+
+        [Fact]
+        public void RegistryValueNamesMatchIgnoringCaseAndAKeyEventWithoutValueReachesLaterKeys()
+        {
+            var subscription = Parse(typeof(RegistryChangeEventSubArgs),
+                @"{Keys:[{KeyPath:'HKLM\\Software\\X',ValueName:'Mode'},{KeyPath:'HKLM\\Software\\Y',ValueName:'Other'},{KeyPath:'HKLM\\Software\\Y'}]}");
+
+            Assert.True(subscription.ShouldHandleEvent(new Event { Name = "RegistryChangeEvent", EventArgs = @"{KeyPath:'HKLM\\Software\\X',ValueName:'mode'}" }));
+            Assert.True(subscription.ShouldHandleEvent(new Event { Name = "RegistryChangeEvent", EventArgs = @"{KeyPath:'HKLM\\Software\\Y'}" }));
         }
 
         [Fact]

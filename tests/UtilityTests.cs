@@ -14,7 +14,9 @@ using Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.ProcessUtil;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Evritra.VantageService.Utilities.StringUtil;
+using Evritra.VantageService.Utilities.WinRTHelper;
 using Evritra.VantageService.Utilities.WinService;
+using Windows.Foundation;
 using Xunit;
 
 namespace Tests
@@ -33,6 +35,25 @@ namespace Tests
             Assert.Equal(payload, RsaHelper.Decrypt(cipher, rsa.ToXmlString(true), 1024));
             Assert.Equal("short", RsaHelper.Decrypt(RsaHelper.Encrypt("short", rsa.ToXmlString(false), 1024), rsa.ToXmlString(true), 1024));
             Assert.Equal(string.Empty, RsaHelper.Encrypt(payload, null, 1024));
+        }
+
+        /// <summary>
+        /// An action that has not finished: GetResults throws, as WinRT's does, until it completes.
+        /// </summary>
+        private class UnfinishedAction : IAsyncAction
+        {
+            public AsyncActionCompletedHandler Completed { get; set; }
+
+            public void GetResults() => throw new InvalidOperationException("not finished");
+        }
+
+        [Fact]
+        public void WaitSurfacesAnUnfinishedActionAndToleratesItsLateCompletion()
+        {
+            var action = new UnfinishedAction();
+
+            Assert.Throws<InvalidOperationException>(() => action.Wait(10));
+            action.Completed(action, AsyncStatus.Completed);
         }
 
         [Fact]

@@ -9,7 +9,7 @@ namespace System.Management
     /// <summary>
     /// One WMI instance; its properties come back boxed in the CLR type of their CIM type.
     /// </summary>
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         /// <summary>
         /// CIM type names, as the repository writes them, and the CLR type WMI returns for each.
@@ -39,6 +39,13 @@ namespace System.Management
         }
 
         internal JObject Instance { get; set; }
+
+        /// <summary>
+        /// Holds no COM handle here, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
+        }
 
         /// <summary>
         /// Reading a property the instance lacks throws, as WMI does.

@@ -83,7 +83,7 @@ namespace Evritra.VantageService.Utilities.ProcessUtil
                     int status = NativeMethods.NtQueryInformationProcess(processHandle, ProcessImageFileNameWin32, buffer, bufferSize, out int returnLength);
 
                     //If the return length is longer than buffer, then realllocate the buffer for the required length and try again.
-                    if (status == 4)
+                    if (status == unchecked((int)0xC0000004)) // STATUS_INFO_LENGTH_MISMATCH
                     {
                         Marshal.FreeHGlobal(buffer);
                         buffer = Marshal.AllocHGlobal(returnLength);

@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using Windows.Foundation;
 
@@ -17,7 +18,8 @@ namespace Evritra.VantageService.Utilities.WinRTHelper
                 // once, so the wait does not hang.
                 op.Completed = (info, status) =>
                 {
-                    sync.Set();
+                    // A wait that timed out has already disposed the event.
+                    try { sync.Set(); } catch (ObjectDisposedException) { }
                 };
                 // The WaitOne result is ignored; on timeout GetResults is still called on an
                 // unfinished operation, and errors surface from there.
@@ -32,7 +34,8 @@ namespace Evritra.VantageService.Utilities.WinRTHelper
             {
                 op.Completed = (info, status) =>
                 {
-                    sync.Set();
+                    // A wait that timed out has already disposed the event.
+                    try { sync.Set(); } catch (ObjectDisposedException) { }
                 };
                 sync.WaitOne(timeout);
                 return op.GetResults();
@@ -48,9 +51,12 @@ namespace Evritra.VantageService.Utilities.WinRTHelper
             {
                 act.Completed = (info, status) =>
                 {
-                    sync.Set();
+                    // A wait that timed out has already disposed the event.
+                    try { sync.Set(); } catch (ObjectDisposedException) { }
                 };
                 sync.WaitOne(timeout);
+                // Surfaces an error, a cancellation or an unfinished action, as Result does.
+                act.GetResults();
             }
         }
     }

@@ -148,12 +148,19 @@ namespace Evritra.VantageService.Utilities.WinService
                 devBroadcastDeviceInterface.DbccSize = (uint)size;
                 devBroadcastDeviceInterface.DbccDevicetype = DeviceType.DBT_DEVTYP_DEVICEINTERFACE;
 
-                // The buffer from AllocHGlobal is never freed here.
+                // Registration copies the filter, so the buffer is freed once it returns.
                 var interfaceBufPtr = Marshal.AllocHGlobal(size);
-                Marshal.StructureToPtr(devBroadcastDeviceInterface, interfaceBufPtr, true);
+                try
+                {
+                    Marshal.StructureToPtr(devBroadcastDeviceInterface, interfaceBufPtr, true);
 
-                _deviceEventHandle = DeviceChangeNativeInvoke.RegisterDeviceNotification(ServiceHandle, interfaceBufPtr,
-                    DeviceNotification.DEVICE_NOTIFY_SERVICE_HANDLE | DeviceNotification.DEVICE_NOTIFY_ALL_INTERFACE_CLASSES);
+                    _deviceEventHandle = DeviceChangeNativeInvoke.RegisterDeviceNotification(ServiceHandle, interfaceBufPtr,
+                        DeviceNotification.DEVICE_NOTIFY_SERVICE_HANDLE | DeviceNotification.DEVICE_NOTIFY_ALL_INTERFACE_CLASSES);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(interfaceBufPtr);
+                }
             }
         }
     }

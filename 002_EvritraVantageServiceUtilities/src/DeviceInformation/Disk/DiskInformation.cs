@@ -225,14 +225,14 @@ namespace Evritra.VantageService.Utilities.DeviceInformation.Disk
 
         private static bool FetchPartitionInfo(ManagementBaseObject record, PhyDisk disk, string diskId)
         {
-            ManagementObject diskRecord = new (new ManagementPath(record["Disk"].ToString()));
+            using ManagementObject diskRecord = new (new ManagementPath(record["Disk"].ToString()));
             // Link records that belong to other disks are skipped but do not stop the enumeration.
             if (!diskId.Equals(diskRecord["ObjectId"].ToString(), StringComparison.InvariantCultureIgnoreCase))
             {
                 return true;
             }
 
-            ManagementObject partitionRecord = new (new ManagementPath(record["Partition"].ToString()));
+            using ManagementObject partitionRecord = new (new ManagementPath(record["Partition"].ToString()));
             bool? isHidden = (bool?)partitionRecord["IsHidden"];
 
             // Hidden partitions are left out of both the list and the free-space total.

@@ -142,9 +142,15 @@ namespace Evritra.VantageService.Utilities.DeviceInformation.OS
         /// <returns>The full version of Windows in the format Major.Mi.Bld.Rev</returns>
         private string GetOsFullVersion()
         {
-            // A null dictionary yields "..." with empty parts rather than throwing. Example: 10,
+            // A null dictionary or a missing value leaves that part empty rather than throwing, as
+            // on systems before Windows 10, which lack the version numbers and UBR. Example: 10,
             // 0, 22631, 3447 gives "10.0.22631.3447".
-            return $"{this._ntDict?["CurrentMajorVersionNumber"]}.{this._ntDict?["CurrentMinorVersionNumber"]}.{this._ntDict?["CurrentBuildNumber"]}.{this._ntDict?["UBR"]}";
+            return $"{this.GetNtValue("CurrentMajorVersionNumber")}.{this.GetNtValue("CurrentMinorVersionNumber")}.{this.GetNtValue("CurrentBuildNumber")}.{this.GetNtValue("UBR")}";
+        }
+
+        private string GetNtValue(string name)
+        {
+            return this._ntDict != null && this._ntDict.TryGetValue(name, out string value) ? value : null;
         }
 
         /// <summary>
@@ -167,13 +173,13 @@ namespace Evritra.VantageService.Utilities.DeviceInformation.OS
 
             // Scans words until the first one that parses as a number. If no word parses, the
             // index runs past the array and throws IndexOutOfRangeException.
-            for (int i = 0; !double.TryParse(values[i], out version); i++)
+            for (int i = 0; !double.TryParse(values[i], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out version); i++)
             {
             }
 
-            // Example: "Windows 11 Home" gives "WIN" + 11 = "WIN11". The number is formatted with
-            // the current culture.
-            return osName.Substring(0, 3).ToUpperInvariant() + version;
+            // Example: "Windows 11 Home" gives "WIN" + 11 = "WIN11", "Windows 8.1" gives "WIN8.1".
+            // The number is read and formatted with the invariant culture.
+            return osName.Substring(0, 3).ToUpperInvariant() + version.ToString(CultureInfo.InvariantCulture);
         }
 
         private string GetOsBitness()

@@ -20,7 +20,7 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
             try
             {
                 // Check name
-                if (!$"{KnownEvents.PowerEvent}".Equals(e?.Name))
+                if (!$"{KnownEvents.PowerEvent}".Equals(e?.Name, StringComparison.OrdinalIgnoreCase))
                 {
                     return false;
                 }

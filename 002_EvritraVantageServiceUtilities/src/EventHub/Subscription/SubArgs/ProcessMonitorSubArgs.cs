@@ -49,7 +49,7 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
             try
             {
                 // Check name
-                if (!$"{KnownEvents.ProcessMonitorEvent}".Equals(e?.Name))
+                if (!$"{KnownEvents.ProcessMonitorEvent}".Equals(e?.Name, StringComparison.OrdinalIgnoreCase))
                 {
                     return false;
                 }
@@ -157,11 +157,11 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
                 removeCount += currentApps.RemoveAll(proc => proc.FriendlyName == appProc.FriendlyName);
             }
 
-            // Get subscription hash to remove
+            // Get subscription hash to remove, keeping those the remaining apps still produce
             removedEventHashes = new ProcessMonitorSubArgs
             {
                 Apps = removedApps.ToArray()
-            }.GetEventHashes();
+            }.GetEventHashes().Except(new ProcessMonitorSubArgs { Apps = currentApps.ToArray() }.GetEventHashes()).ToArray();
 
             Apps = currentApps.ToArray();
             return removeCount > 0;

@@ -98,7 +98,7 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
             try
             {
                 // Check name
-                if (!$"{KnownEvents.RegistryChangeEvent}".Equals(e?.Name))
+                if (!$"{KnownEvents.RegistryChangeEvent}".Equals(e?.Name, StringComparison.OrdinalIgnoreCase))
                 {
                     return false;
                 }
@@ -134,7 +134,7 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
                     }
 
                     // Whether same value name in the key was changed
-                    if (registryChangeArgs.ValueName.Equals(key.ValueName))
+                    if (string.Equals(registryChangeArgs.ValueName, key.ValueName, StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
                     }
@@ -190,11 +190,11 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
                 removeCount += currentKeys.RemoveAll(variable => key.FriendlyName == variable.FriendlyName);
             }
 
-            // Get subscription hash to remove
+            // Get subscription hash to remove, keeping those the remaining keys still produce
             removedEventHashes = new RegistryChangeEventSubArgs
             {
                 Keys = removedKeys.ToArray()
-            }.GetEventHashes();
+            }.GetEventHashes().Except(new RegistryChangeEventSubArgs { Keys = currentKeys.ToArray() }.GetEventHashes()).ToArray();
 
             Keys = currentKeys.ToArray();
             return removeCount > 0;

@@ -20,7 +20,7 @@ public class ScheduleSubArgs : Serialization<ScheduleSubArgs>, IEventSubArgs
     {
         try
         {
-            if (!$"{KnownEvents.ScheduleEvent}".Equals(e?.Name))
+            if (!$"{KnownEvents.ScheduleEvent}".Equals(e?.Name, System.StringComparison.OrdinalIgnoreCase))
                 return false;
 
             if (e?.EventArgs == null)
@@ -127,7 +127,7 @@ public class SessionChangeSubArgs : Serialization<SessionChangeSubArgs>, IEventS
     {
         try
         {
-            if (!$"{KnownEvents.SessionChangeEvent}".Equals(e?.Name))
+            if (!$"{KnownEvents.SessionChangeEvent}".Equals(e?.Name, System.StringComparison.OrdinalIgnoreCase))
                 return false;
 
             if (e?.EventArgs == null) 
@@ -199,7 +199,7 @@ public class UndelayedSessionChangeSubArgs : Serialization<UndelayedSessionChang
     {
         try
         {
-            if (!$"{KnownEvents.UndelayedSessionChangeEvent}".Equals(e?.Name))
+            if (!$"{KnownEvents.UndelayedSessionChangeEvent}".Equals(e?.Name, System.StringComparison.OrdinalIgnoreCase))
                 return false;
 
             if (e?.EventArgs == null || Triggers == null)
@@ -267,7 +267,7 @@ public class WlanEventSubArgs : Serialization<WlanEventSubArgs>, IEventSubArgs
     {
         try
         {
-            if (!$"{KnownEvents.WlanNotificationEvent}".Equals(e?.Name))
+            if (!$"{KnownEvents.WlanNotificationEvent}".Equals(e?.Name, System.StringComparison.OrdinalIgnoreCase))
                 return false;
 
             if (e?.EventArgs == null) 
