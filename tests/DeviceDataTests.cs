@@ -41,17 +41,11 @@ namespace Tests
             DeviceFixture.Write(DeviceFixture.NtKey, "CurrentBuildNumber", "9600");
             DeviceFixture.Write(DeviceFixture.NtKey, "ProductName", "Windows 8.1 Pro");
             DeviceFixture.Write(DeviceFixture.EnvironmentKey, "PROCESSOR_ARCHITECTURE", "AMD64");
-            var culture = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-            try
+            WithCulture("de-DE", () =>
             {
                 var info = new WindowsInfo(DeviceFixture.Registry);
                 Assert.Equal(("..9600.", "WIN8.1", "Windows 8.1 Pro", "64"), (info.OsFullVersion, info.OsSku, info.OsName, info.OsBitness));
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = culture;
-            }
+            });
         }
 
         [Theory]
@@ -96,11 +90,16 @@ namespace Tests
         {
             Environment.SetEnvironmentVariable("LANG", "de");
             DeviceFixture.DeleteServiceValues();
+            WithCulture("fr-CH", () => Assert.Equal("ch", Device.Os.CurrentGeo));
+        }
+
+        private static void WithCulture(string name, Action test)
+        {
             var culture = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-CH");
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
             try
             {
-                Assert.Equal("ch", Device.Os.CurrentGeo);
+                test();
             }
             finally
             {

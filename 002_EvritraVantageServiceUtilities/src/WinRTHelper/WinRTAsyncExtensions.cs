@@ -18,8 +18,7 @@ namespace Evritra.VantageService.Utilities.WinRTHelper
                 // once, so the wait does not hang.
                 op.Completed = (info, status) =>
                 {
-                    // A wait that timed out has already disposed the event.
-                    try { sync.Set(); } catch (ObjectDisposedException) { }
+                    Signal(sync);
                 };
                 // The WaitOne result is ignored; on timeout GetResults is still called on an
                 // unfinished operation, and errors surface from there.
@@ -34,8 +33,7 @@ namespace Evritra.VantageService.Utilities.WinRTHelper
             {
                 op.Completed = (info, status) =>
                 {
-                    // A wait that timed out has already disposed the event.
-                    try { sync.Set(); } catch (ObjectDisposedException) { }
+                    Signal(sync);
                 };
                 sync.WaitOne(timeout);
                 return op.GetResults();
@@ -51,12 +49,26 @@ namespace Evritra.VantageService.Utilities.WinRTHelper
             {
                 act.Completed = (info, status) =>
                 {
-                    // A wait that timed out has already disposed the event.
-                    try { sync.Set(); } catch (ObjectDisposedException) { }
+                    Signal(sync);
                 };
                 sync.WaitOne(timeout);
                 // Surfaces an error, a cancellation or an unfinished action, as Result does.
                 act.GetResults();
+            }
+        }
+
+        /// <summary>
+        /// Wakes the wait; a completion that comes after the wait timed out finds the event
+        /// already disposed and does nothing.
+        /// </summary>
+        private static void Signal(ManualResetEvent sync)
+        {
+            try
+            {
+                sync.Set();
+            }
+            catch (ObjectDisposedException)
+            {
             }
         }
     }
