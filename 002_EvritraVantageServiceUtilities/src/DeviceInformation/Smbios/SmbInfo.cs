@@ -83,7 +83,8 @@ namespace Evritra.VantageService.Utilities.DeviceInformation.Smbios
         private static ManagementBaseObject First(string wmiClass)
         {
             using var searcher = new ManagementObjectSearcher($"SELECT * FROM {wmiClass}");
-            return searcher.Get().Cast<ManagementBaseObject>().First();
+            using var results = searcher.Get();
+            return results.Cast<ManagementBaseObject>().First();
         }
 
         private static string OemString(string[] oemStrings, string name)
